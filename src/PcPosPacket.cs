@@ -377,7 +377,7 @@ namespace PcPosDll
                 {
 
                     Array.Copy(Response, (index) * 2, DateByte, 0, 16);
-                    Tuple<string, string> date = Utility.GetPersianPosDate(ByteArrayToInt16Array(DateByte));
+                    Tuple<string, string> date = GetPersianPosDate(ByteArrayToInt16Array(DateByte));
                     ret.transactionDate = date.Item1;
                     ret.TransactionTime = date.Item2;
                 }
