@@ -146,7 +146,7 @@ namespace PcPosDll
                             OnTransactionResult(this, PosResult); // invoke the event
                         }
                         return new Tuple<FrameExchangeResponse, PosResult>(EnqResponse.Result.Item1,
-                            null);
+                            PosResult);
                     }
                     var RequestBytes = SaleDetailes.SerializeRequestData();
                     var RequestPacket = P3500.CreatePcPosFrame(RequestBytes, PacketType.Request, PosSerialNo,
@@ -170,7 +170,7 @@ namespace PcPosDll
                             OnTransactionResult(this, PosResult); // invoke the event
                         }
                         return new Tuple<FrameExchangeResponse, PosResult>(SendRequestResponse.Result.Item1,
-                            null);
+                            PosResult);
                     }
                     var ReceiveMessageResponse = P3500.Receive(NetStream, Timeout, Cancel);
                     ReceiveMessageResponse.Wait();

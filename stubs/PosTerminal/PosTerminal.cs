@@ -18,6 +18,7 @@ namespace PosTerminalStub
     {
         const byte Stx = 0x02, Etx = 0x03, Eot = 0x04, Enq = 0x05, Ack = 0x06, Nack = 0x15, Request = 0x11, Response = 0x12;
 
+        public string Ip = "127.0.0.1";
         public int Port = 9101;
         public string SerialNo = "";
         public string TerminalId = "12345678";
@@ -42,6 +43,7 @@ namespace PosTerminalStub
             {
                 switch (args[i])
                 {
+                    case "--ip": terminal.Ip = args[++i]; break;
                     case "--port": terminal.Port = int.Parse(args[++i]); break;
                     case "--serial": terminal.SerialNo = args[++i]; break;
                     case "--terminal": terminal.TerminalId = args[++i]; break;
@@ -56,13 +58,13 @@ namespace PosTerminalStub
                 }
             }
             terminal.Start();
-            Console.WriteLine("POS terminal stand-in on 127.0.0.1:" + terminal.Port + "; Ctrl+C stops it");
+            Console.WriteLine("POS terminal stand-in on " + terminal.Ip + ":" + terminal.Port + "; Ctrl+C stops it");
             Thread.Sleep(Timeout.Infinite);
         }
 
         public void Start()
         {
-            listener = new TcpListener(IPAddress.Loopback, Port);
+            listener = new TcpListener(IPAddress.Parse(Ip), Port);
             listener.Start();
             Run(() =>
             {
@@ -75,7 +77,7 @@ namespace PosTerminalStub
             if (DiscoveryPort > 0)
             {
                 announcer = new UdpClient();
-                byte[] announcement = Encoding.UTF8.GetBytes(string.Join(":", "PCPOS", MerchantName, "127.0.0.1", Port.ToString(), TerminalId, MerchantId));
+                byte[] announcement = Encoding.UTF8.GetBytes(string.Join(":", "PCPOS", MerchantName, Ip, Port.ToString(), TerminalId, MerchantId));
                 Run(() =>
                 {
                     while (!stopped)
