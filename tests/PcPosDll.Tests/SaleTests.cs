@@ -9,13 +9,21 @@ using Xunit;
 
 namespace PcPosDll.Tests
 {
-    public class SaleTests
+    public class SaleTests : IDisposable
     {
-        static PosTerminal Terminal(int port)
+        readonly List<PosTerminal> terminals = new List<PosTerminal>();
+
+        PosTerminal Terminal(int port)
         {
             PosTerminal terminal = new PosTerminal { Port = port, HolderTime = 100, Screen = new StringWriter() };
             terminal.Start();
+            terminals.Add(terminal);
             return terminal;
+        }
+
+        public void Dispose()
+        {
+            terminals.ForEach(terminal => terminal.Stop());
         }
 
         static PcPosBusiness Business(int port)
@@ -52,43 +60,29 @@ namespace PcPosDll.Tests
         public void SyncSaleReturnsTheTerminalsAnswer()
         {
             PosTerminal terminal = Terminal(19101);
-            try
-            {
-                PosResult result = Business(19101).SyncPcPosTransaction();
+            PosResult result = Business(19101).SyncPcPosTransaction();
 
-                Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.Success), result.PcPosStatus);
-                Assert.Equal("12000", result.Amount.TrimEnd('\0'));
-                Assert.Equal("603799******7890", result.CardNo);
-                Assert.Equal("000000000001", result.RRN.TrimEnd('\0'));
-                Assert.Equal(Utility.GetPersianPcDate(), result.transactionDate);
-                Assert.True(ScreenShows(terminal, "Amount 12000, invoice 1001, function , message 0200, processing 000000"));
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.Success), result.PcPosStatus);
+            Assert.Equal("12000", result.Amount.TrimEnd('\0'));
+            Assert.Equal("603799******7890", result.CardNo);
+            Assert.Equal("000000000001", result.RRN.TrimEnd('\0'));
+            Assert.Equal(Utility.GetPersianPcDate(), result.transactionDate);
+            Assert.True(ScreenShows(terminal, "Amount 12000, invoice 1001, function , message 0200, processing 000000"));
         }
 
         [Fact]
         public void AsyncSaleGivesTheAnswerToTheJobAndTheEvent()
         {
-            PosTerminal terminal = Terminal(19102);
-            try
-            {
-                PcPosBusiness business = Business(19102);
-                PosResult raised = null;
-                business.OnPcPosResult += (sender, result) => raised = result;
+            Terminal(19102);
+            PcPosBusiness business = Business(19102);
+            PosResult raised = null;
+            business.OnPcPosResult += (sender, result) => raised = result;
 
-                Job<PosResult> sale = business.AsyncPcPosTransaction();
+            Job<PosResult> sale = business.AsyncPcPosTransaction();
 
-                Assert.True(sale.Wait(10000));
-                Assert.Equal("000000000001", sale.Result.RRN.TrimEnd('\0'));
-                Assert.Same(sale.Result, raised);
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            Assert.True(sale.Wait(10000));
+            Assert.Equal("000000000001", sale.Result.RRN.TrimEnd('\0'));
+            Assert.Same(sale.Result, raised);
         }
 
         [Fact]
@@ -96,87 +90,47 @@ namespace PcPosDll.Tests
         {
             PosTerminal terminal = Terminal(19103);
             terminal.HolderTime = 20000;
-            try
-            {
-                PcPosBusiness business = Business(19103);
-                business.PcPosResponseTimeout = new[] { 20000 };
-                Job<PosResult> sale = business.AsyncPcPosTransaction();
-                Assert.True(ScreenShows(terminal, "Amount 12000"));
-                Thread.Sleep(500); // the ACKed sale reaches its wait for the response
+            PcPosBusiness business = Business(19103);
+            business.PcPosResponseTimeout = new[] { 20000 };
+            Job<PosResult> sale = business.AsyncPcPosTransaction();
+            Assert.True(ScreenShows(terminal, "Amount 12000"));
+            Thread.Sleep(500); // the ACKed sale reaches its wait for the response
 
-                Assert.Equal(FrameExchangeResponse.Success, business.AbortPcPosOperation());
+            Assert.Equal(FrameExchangeResponse.Success, business.AbortPcPosOperation());
 
-                Assert.True(sale.Wait(5000));
-                Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.CanceledByClient), sale.Result.PcPosStatus);
-                Assert.True(ScreenShows(terminal, "EOT from the PC"));
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            Assert.True(sale.Wait(5000));
+            Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.CanceledByClient), sale.Result.PcPosStatus);
+            Assert.True(ScreenShows(terminal, "EOT from the PC"));
         }
 
         [Fact]
         public void SaleIdAndMultiMerchantSplitReachTheTerminalAsOptions()
         {
             PosTerminal terminal = Terminal(19104);
-            try
-            {
-                PcPosBusiness business = Business(19104);
-                business.SetMultiMerchantsData(new List<string> { "1000", "11000" }, MultiMerchantMode.Amoumt);
-                business.SetSaleId("SALE-77");
+            PcPosBusiness business = Business(19104);
+            business.SetMultiMerchantsData(new List<string> { "1000", "11000" }, MultiMerchantMode.Amoumt);
+            business.SetSaleId("SALE-77");
 
-                business.SyncPcPosTransaction();
+            business.SyncPcPosTransaction();
 
-                Assert.True(ScreenShows(terminal, "Option 1: 0020100000000100002000000011000"));
-                Assert.True(ScreenShows(terminal, "Option 2: SALE-77"));
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            Assert.True(ScreenShows(terminal, "Option 1: 0020100000000100002000000011000"));
+            Assert.True(ScreenShows(terminal, "Option 2: SALE-77"));
         }
 
         [Fact]
-        public void SaleWithTheTerminalsSerialNumberRunsEncrypted()
+        public void SaleRunsEncryptedUnderTheTerminalsSerialNumberAndEndsAfterMaxRetryUnderAnother()
         {
             PosTerminal terminal = Terminal(19105);
             terminal.SerialNo = "Serial-0042";
-            try
-            {
-                PcPosBusiness business = Business(19105);
-                business.PcPosSerialNo = "Serial-0042";
+            PcPosBusiness business = Business(19105);
+            business.PcPosSerialNo = "Serial-0042";
 
-                PosResult result = business.SyncPcPosTransaction();
+            Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.Success), business.SyncPcPosTransaction().PcPosStatus);
+            Assert.True(ScreenShows(terminal, "Amount 12000, invoice 1001"));
 
-                Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.Success), result.PcPosStatus);
-                Assert.True(ScreenShows(terminal, "Amount 12000, invoice 1001"));
-            }
-            finally
-            {
-                terminal.Stop();
-            }
-        }
-
-        [Fact]
-        public void SaleWithAnotherSerialNumberEndsAfterMaxRetry()
-        {
-            PosTerminal terminal = Terminal(19106);
-            terminal.SerialNo = "Serial-0042";
-            try
-            {
-                PcPosBusiness business = Business(19106);
-                business.PcPosSerialNo = "Serial-0043";
-
-                PosResult result = business.SyncPcPosTransaction();
-
-                Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.MaxRetry), result.PcPosStatus);
-                Assert.True(ScreenShows(terminal, "frame refused: NACK"));
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            business.PcPosSerialNo = "Serial-0043";
+            Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.MaxRetry), business.SyncPcPosTransaction().PcPosStatus);
+            Assert.True(ScreenShows(terminal, "frame refused: NACK"));
         }
 
         [Fact]
@@ -192,18 +146,11 @@ namespace PcPosDll.Tests
         [Fact]
         public void CardHolderWhoCancelsEndsTheSaleAsCancelledByTheUser()
         {
-            PosTerminal terminal = Terminal(19108);
-            terminal.HolderCancels = true;
-            try
-            {
-                PosResult result = Business(19108).SyncPcPosTransaction();
+            Terminal(19108).HolderCancels = true;
 
-                Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.CanceleByRemote), result.PcPosStatus);
-            }
-            finally
-            {
-                terminal.Stop();
-            }
+            PosResult result = Business(19108).SyncPcPosTransaction();
+
+            Assert.Equal(PcPosCommand.ErrorMessage((int)FrameExchangeResponse.CanceleByRemote), result.PcPosStatus);
         }
     }
 }
