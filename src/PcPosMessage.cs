@@ -29,7 +29,8 @@ namespace PcPosDll
                 {
                     return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, new byte[0]);
                 }
-                if (int.TryParse(Encoding.ASCII.GetString(sInBuffer.GetRange(FramePduLen.Header, FramePduLen.Length).ToArray()), out PduLen))
+                if (sInBuffer.Count >= FramePduLen.Header + FramePduLen.Length && int.TryParse(Encoding.ASCII.GetString(sInBuffer.GetRange(FramePduLen.Header, FramePduLen.Length).ToArray()), out PduLen)
+                    && PduLen >= FramePduLen.Version + FramePduLen.PacketType + FramePduLen.Footer + FramePduLen.Lrc && sInBuffer.Count >= FramePduLen.Header + FramePduLen.Length + PduLen)
                 {
                     if ((!sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + (PduLen) - FramePduLen.Footer - FramePduLen.Lrc, FramePduLen.Footer).ToArray().GetValue(0).Equals((byte)PacketType.Etx)))
                     {
@@ -72,7 +73,7 @@ namespace PcPosDll
                             return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, (PduLen) - FramePduLen.PacketType - FramePduLen.Version).ToArray());
 
                         case (byte)PacketType.Response:
-                            return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, PduLen - FramePduLen.PacketType - FramePduLen.Version).ToArray());
+                            return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, PduLen - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType).ToArray());
 
                         case (byte)PacketType.Eot:
                             return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, (PduLen) - FramePduLen.PacketType - FramePduLen.Version).ToArray());
@@ -264,7 +265,7 @@ namespace PcPosDll
                             Boolean Success1 =  Task1.Wait(Timeout[i], Cancel);
                             if (Success1)
                             {
-                                Tuple<PacketError, PacketType, byte[]> PacketReceived = CheckPcPosFrame(ReceiveBuffer);
+                                Tuple<PacketError, PacketType, byte[]> PacketReceived = CheckPcPosFrame(ReceiveBuffer.Take(Task1.Result).ToArray());
                                 if (PacketReceived.Item1 == PacketError.MsgSuccessError && PacketReceived.Item2 == PacketType.Ack)
                                 {
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.Success, ReceiveBuffer);
@@ -329,7 +330,7 @@ namespace PcPosDll
                         Boolean Success = Task.Wait(Timeout[i], Cancel);
                         if (Success)
                         {
-                            Tuple<PacketError, PacketType, byte[]> RecivedPacket = CheckPcPosFrame(ReceiveBuffer);
+                            Tuple<PacketError, PacketType, byte[]> RecivedPacket = CheckPcPosFrame(ReceiveBuffer.Take(Task.Result).ToArray());
                             if (RecivedPacket.Item1 == PacketError.MsgSuccessError && RecivedPacket.Item2 == PacketType.Response)
                             {
 

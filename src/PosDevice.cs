@@ -3,7 +3,7 @@ namespace PcPosDll
 {
     public class PosResult : EventArgs
     {
-        private string cardNo;
+        private string cardNo = "";
 
         public PosResult()
         {

@@ -18,6 +18,15 @@ namespace PcPosDll
             return Enumerable.Distinct(source).ToList();
         }
 
+        // Taken under the lock that PcPosDiscovery.SearchPos adds to the list in.
+        public static List<T> Copy<T>(List<T> source)
+        {
+            lock (source)
+            {
+                return new List<T>(source);
+            }
+        }
+
         public static IEnumerable<T> Empty<T>()
         {
             return Enumerable.Empty<T>();

@@ -320,15 +320,18 @@ namespace PcPosDll
                             en.MoveNext();
                             prop.SetValue(posSearchResult, (en.Current.Equals("")) ? "127.0.0.1" : en.Current, null);
                         }
-                        serachResult.Add(new PosDevice()
+                        lock (serachResult)
                         {
-                            Header = posSearchResult.Header,
-                            IpAdress = posSearchResult.IpAdress,
-                            MechantId = posSearchResult.MechantId,
-                            MerchantName = posSearchResult.MerchantName,
-                            Port = posSearchResult.Port,
-                            TerminalId = posSearchResult.TerminalId
-                        });//ADD SEARCHED POS's TO PosList
+                            serachResult.Add(new PosDevice()
+                            {
+                                Header = posSearchResult.Header,
+                                IpAdress = posSearchResult.IpAdress,
+                                MechantId = posSearchResult.MechantId,
+                                MerchantName = posSearchResult.MerchantName,
+                                Port = posSearchResult.Port,
+                                TerminalId = posSearchResult.TerminalId
+                            });//ADD SEARCHED POS's TO PosList
+                        }
                     }
                     return serachResult.ToArray();
                 }
@@ -358,6 +361,7 @@ namespace PcPosDll
                 try
                 {
                     SearchPos(port, serachResult, cancelSearch).Wait(timeOut);
+                    serachResult = Utility.Copy(serachResult);
 
                     if (OnSearchPcPos != null)
                     {
@@ -403,6 +407,7 @@ namespace PcPosDll
                 try
                 {
                     SearchPos(port, serachResult, cancelSearch).Wait(timeOut);
+                    serachResult = Utility.Copy(serachResult);
                     serachResultTemp = serachResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
                     if (OnSearchPcPos != null)
                     {
@@ -458,6 +463,7 @@ namespace PcPosDll
                 try
                 {
                     SearchPos(port, serachResult, cancelSearch).Wait(timeOut);
+                    serachResult = Utility.Copy(serachResult);
                     serachResultTemp = (serachResult.FindAll(devices => devices.IpAdress.Equals(Ip)));
                     if (OnSearchPcPos != null)
                     {
@@ -499,6 +505,7 @@ namespace PcPosDll
                 try
                 {
                     SearchPos(port, serachResult, cancelSearch).Wait(timeOut);
+                    serachResult = Utility.Copy(serachResult);
                     serachResultTemp = (serachResult.FindAll(devices => devices.TerminalId.Equals(TerminalId)));
                     if (OnSearchPcPos != null)
                     {
@@ -540,6 +547,7 @@ namespace PcPosDll
                 try
                 {
                     SearchPos(port, serachResult, cancelSearch).Wait(timeOut);
+                    serachResult = Utility.Copy(serachResult);
                     serachResultTemp = (serachResult.FindAll(devices => devices.MechantId.Equals(MerchantId)));
                     if (OnSearchPcPos != null)
                     {

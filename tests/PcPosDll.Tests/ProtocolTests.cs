@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -94,6 +97,7 @@ namespace PcPosDll.Tests
         {
             Assert.Equal("603799******7890", new PosResult { CardNo = "6037991234567890\0" }.CardNo);
             Assert.Equal("", new PosResult { CardNo = "" }.CardNo);
+            Assert.Equal("", new PosResult().CardNo);
         }
 
         [Fact]
@@ -128,6 +132,17 @@ namespace PcPosDll.Tests
             Assert.False(job.Wait(5000, cancel));
             Assert.True(job.IsCanceled);
             Assert.False(job.IsTimeOut);
+            Assert.True(cancel.Token.IsCancellationRequested);
+        }
+
+        [Fact]
+        public void DelayedCancellationComesOnlyOnceItsDelayHasPassed()
+        {
+            JobCancellationTokenSource delayed = new JobCancellationTokenSource(200);
+
+            Assert.False(delayed.IsCancellationRequested);
+            Assert.True(delayed.Token.WaitHandle.WaitOne(5000));
+            Assert.True(delayed.IsCancellationRequested);
         }
 
         [Fact]
@@ -151,6 +166,42 @@ namespace PcPosDll.Tests
             Assert.False(continued.WaitOne(100));
             release.Set();
             Assert.True(continued.WaitOne(5000));
+
+            ManualResetEvent later = new ManualResetEvent(false);
+            job.ContinueWith(() => later.Set());
+            Assert.True(later.WaitOne(5000));
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(job.Wait(TimeSpan.FromSeconds(3)));
+            Assert.True(watch.ElapsedMilliseconds < 1000);
+        }
+
+        [Fact]
+        public void ResponseCutShortIsNackedThenTakenWithoutItsTrailer()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 19301);
+            listener.Start();
+            TcpClient pc = new TcpClient("127.0.0.1", 19301);
+            using (TcpClient terminal = listener.AcceptTcpClient())
+            {
+                terminal.ReceiveTimeout = 3000;
+                PcPosMessage message = new PcPosMessage();
+                byte[] payload = Encoding.ASCII.GetBytes("00RESPONSE");
+                byte[] frame = message.CreatePcPosFrame(payload, PacketType.Response, "");
+                NetworkStream stream = terminal.GetStream();
+                Job<Tuple<FrameExchangeResponse, byte[]>> receive = message.Receive(pc.GetStream(), new[] { 2000, 2000 }, new JobCancellationTokenSource());
+
+                stream.Write(frame, 0, 5);
+                byte[] answer = new byte[10];
+                stream.Read(answer, 0, 10);
+                Assert.Equal((byte)PacketType.Nack, answer[7]);
+                stream.Write(frame, 0, frame.Length);
+
+                Assert.True(receive.Wait(5000));
+                Assert.Equal(FrameExchangeResponse.Success, receive.Result.Item1);
+                Assert.Equal(payload, receive.Result.Item2);
+            }
+            pc.Close();
+            listener.Stop();
         }
     }
 }

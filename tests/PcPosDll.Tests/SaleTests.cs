@@ -83,6 +83,12 @@ namespace PcPosDll.Tests
             Assert.True(sale.Wait(10000));
             Assert.Equal("000000000001", sale.Result.RRN.TrimEnd('\0'));
             Assert.Same(sale.Result, raised);
+
+            PcPosBusiness misnamed = Business(19102);
+            misnamed.PcPosIp = "pos-terminal";
+            Job<PosResult> failed = misnamed.AsyncPcPosTransaction();
+            Assert.True(failed.Wait(5000));
+            Assert.Null(failed.Result);
         }
 
         [Fact]

@@ -113,13 +113,25 @@ namespace PcPosDll
         {
             var job = new Job(action, token, state);
 
-            Jobs.Add(job);
+            lock (LockObject)
+            {
+                if (IsCompleted)
+                    job.Execute();
+                else
+                    Jobs.Add(job);
+            }
         }
         public virtual void ContinueWith<T>(Func<T> action, JobCancellationTokenSource token = null, object state = null)
         {
             var job = new Job<T>(action, token, state);
 
-            Jobs.Add(job);
+            lock (LockObject)
+            {
+                if (IsCompleted)
+                    job.Execute();
+                else
+                    Jobs.Add(job);
+            }
         }
 
         protected virtual void Callback()
@@ -225,7 +237,9 @@ namespace PcPosDll
 
                     if (Thread != null)
                     {
+                        Monitor.Exit(LockObject);
                         Thread.Abort();
+                        Monitor.Enter(LockObject);
                     }
 
                     result = false;
@@ -242,12 +256,14 @@ namespace PcPosDll
             {
                 lock (LockObject)
                 {
+                    IsCanceled = true;
                     if (Thread != null)
                     {
+                        Monitor.Exit(LockObject);
                         Thread.Abort();
+                        Monitor.Enter(LockObject);
                     }
 
-                    IsCanceled = true;
                     JobWaitEvent.Set();
                 }
             };
@@ -287,7 +303,9 @@ namespace PcPosDll
 
                     if (Thread != null)
                     {
+                        Monitor.Exit(LockObject);
                         Thread.Abort();
+                        Monitor.Enter(LockObject);
                     }
 
                     result = false;
@@ -304,12 +322,14 @@ namespace PcPosDll
             {
                 lock (LockObject)
                 {
+                    IsCanceled = true;
                     if (Thread != null)
                     {
+                        Monitor.Exit(LockObject);
                         Thread.Abort();
+                        Monitor.Enter(LockObject);
                     }
 
-                    IsCanceled = true;
                     JobWaitEvent.Set();
                 }
             };
@@ -361,7 +381,6 @@ namespace PcPosDll
         }
         public virtual bool Wait(TimeSpan timeout)
         {
-            JobWaitEvent.Reset();
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 

@@ -6,9 +6,12 @@ namespace PcPosDll
     public class JobCancellationTokenSource : IDisposable
     {
         protected internal event Action Canceled;
+        private Timer timer;
 
         public virtual void Dispose()
         {
+            if (timer != null)
+                timer.Dispose();
             Token.Dispose();
             Token = null;
             GC.SuppressFinalize(this);
@@ -22,6 +25,7 @@ namespace PcPosDll
         public JobCancellationTokenSource(TimeSpan delay)
             : this()
         {
+            CancelAfter(delay);
         }
 
         public JobCancellationTokenSource(int millisecondsDelay)
@@ -39,6 +43,7 @@ namespace PcPosDll
 
             if (!Token.IsDisposed)
             {
+                Token.IsCancellationRequested = true;
                 Token.ResetEvent.Set();
                 if (Canceled != null)
                     Canceled();
@@ -47,10 +52,8 @@ namespace PcPosDll
 
         public virtual void CancelAfter(int millisecondsDelay)
         {
-            IsCancellationRequested = true;
-
             var timerCallback = new TimerCallback((state) => Cancel());
-            var timer = new Timer(timerCallback, null, millisecondsDelay, -1);
+            timer = new Timer(timerCallback, null, millisecondsDelay, -1);
         }
 
         public virtual void CancelAfter(TimeSpan delay)

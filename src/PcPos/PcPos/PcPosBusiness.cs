@@ -525,7 +525,7 @@ namespace PcPosDll
                         Utility.LogPcPos("Exception Message : " + ex.Message + '\r' + ex.StackTrace.ToString(), sw);
                     }
 
-                    OnPcPosResult(this, new PosResult
+                    OnPcPosResult?.Invoke(this, new PosResult
                     {
                         Amount = this.Pc2PosAmount,
                         ApprovalCode = "",
