@@ -125,20 +125,20 @@ namespace PcPosDll
 
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResult));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResult));
                     }
 
                     CleanSearchOperation();
 
 
-                    return serachResult != null ? Utility.Distinct(serachResult) : Utility.Empty<PosDevice>();
+                    return serachResult != null ? Enumerable.Distinct(serachResult) : Enumerable.Empty<PosDevice>();
                 }
                 catch (Exception ex)
                 {
                     cancelSearch.Cancel();
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResult));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResult));
                     }
                     CleanSearchOperation();
                     StreamWriter TextPcPosFile = File.AppendText(LogPath);
@@ -150,7 +150,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResult != null ? Utility.Distinct(serachResult) : Utility.Empty<PosDevice>(); ;
+                    return serachResult != null ? Enumerable.Distinct(serachResult) : Enumerable.Empty<PosDevice>(); ;
                 }
             }, "SearchPcPos");
         }
@@ -171,17 +171,17 @@ namespace PcPosDll
                     serachResultTemp = serachResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
                 catch (Exception ex)
                 {
                     serachResultTemp = serachResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
                     StreamWriter TextPcPosFile = File.AppendText(LogPath);
@@ -193,7 +193,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
             }, "SearchPcPosByMerchantName");
         }
@@ -227,17 +227,17 @@ namespace PcPosDll
                     serachResultTemp = (serachResult.FindAll(devices => devices.IpAdress.Equals(Ip)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
                 catch (OperationCanceledException ex)
                 {
                     serachResultTemp = (serachResult.FindAll(devices => devices.IpAdress.Equals(Ip)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
                     StreamWriter TextPcPosFile = File.AppendText(LogPath);
@@ -249,7 +249,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
             }, "SearchPcPosByIp");
         }
@@ -269,17 +269,17 @@ namespace PcPosDll
                     serachResultTemp = (serachResult.FindAll(devices => devices.TerminalId.Equals(TerminalId)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
                 catch (OperationCanceledException ex)
                 {
                     serachResultTemp = (serachResult.FindAll(devices => devices.TerminalId.Equals(TerminalId)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
                     StreamWriter TextPcPosFile = File.AppendText(LogPath);
@@ -291,7 +291,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
             }, "SearchPcPosByTerminalId");
         }
@@ -311,17 +311,17 @@ namespace PcPosDll
                     serachResultTemp = (serachResult.FindAll(devices => devices.MechantId.Equals(MerchantId)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
                 catch (OperationCanceledException ex)
                 {
                     serachResultTemp = (serachResult.FindAll(devices => devices.MechantId.Equals(MerchantId)));
                     if (OnSearchPcPos != null)
                     {
-                        OnSearchPcPos.Invoke(this, Utility.Distinct(serachResultTemp));
+                        OnSearchPcPos.Invoke(this, Enumerable.Distinct(serachResultTemp));
                     }
                     CleanSearchOperation();
                     StreamWriter TextPcPosFile = File.AppendText(LogPath);
@@ -333,7 +333,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResultTemp != null ? Utility.Distinct(serachResultTemp) : Utility.Empty<PosDevice>();
+                    return serachResultTemp != null ? Enumerable.Distinct(serachResultTemp) : Enumerable.Empty<PosDevice>();
                 }
             }, "SearchPcPosByMerchant");
         }

@@ -23,7 +23,7 @@ namespace PcPosDll
                 int PduLen = 0;
                 List<byte> sInBuffer = new List<byte>();
 
-                IEnumerable<byte> t = Utility.SkipWhile<byte>(InBuffer, value => value != (byte)PacketType.Stx);
+                IEnumerable<byte> t = Enumerable.SkipWhile<byte>(InBuffer, value => value != (byte)PacketType.Stx);
                 sInBuffer.AddRange(t);
                 if (sInBuffer.Count == 0)
                 {

@@ -2,22 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 
 namespace PcPosDll
 {
     public static class Utility
     {
-        public static IEnumerable<T> SkipWhile<T>(IEnumerable<T> source, Func<T, bool> predicate)
-        {
-            return Enumerable.SkipWhile(source, predicate);
-        }
-
-        public static IEnumerable<T> Distinct<T>(IEnumerable<T> source)
-        {
-            return Enumerable.Distinct(source).ToList();
-        }
-
         // Taken under the lock that PcPosDiscovery.SearchPos adds to the list in.
         public static List<T> Copy<T>(List<T> source)
         {
@@ -25,11 +14,6 @@ namespace PcPosDll
             {
                 return new List<T>(source);
             }
-        }
-
-        public static IEnumerable<T> Empty<T>()
-        {
-            return Enumerable.Empty<T>();
         }
 
         public static void LogPcPos(string message, StreamWriter writer)
