@@ -18,7 +18,7 @@ namespace PcPosDll
         string LogPath;
         public PcPosBusiness()
         {
-            AppDomain.CurrentDomain.SetData("DataDirectory", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)); ;
+            AppDomain.CurrentDomain.SetData("DataDirectory", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             LogPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Belrotor\\PcPos\\Log\\PcPosDllLog.Dat";
 
             if (!Directory.Exists(LogPath + "\\..\\"))
@@ -379,15 +379,13 @@ namespace PcPosDll
             {
                 if (multiMerchantMode == MultiMerchantMode.Amoumt)
                 {
-                    int mrcCount = multiMerchantValue.Count;
-
                     multiMerchantData += Convert.ToByte(MultiMerchantMode.Amoumt);
 
-                    multiMerchantData += String.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                    multiMerchantData += String.Format("{0,2:00}", multiMerchantValue.Count);
 
                     foreach (string item in multiMerchantValue)
                     {
-                        multiMerchantData += String.Format("{0," + 2 + ":00}", step);
+                        multiMerchantData += String.Format("{0,2:00}", step);
                         multiMerchantData += item.PadLeft(12, pad);
                         step++;
                     }
@@ -395,15 +393,13 @@ namespace PcPosDll
                 }
                 else if (multiMerchantMode == MultiMerchantMode.Percent)
                 {
-                    int mrcCount = multiMerchantValue.Count;
-
                     multiMerchantData += Convert.ToByte(MultiMerchantMode.Percent);
 
-                    multiMerchantData += String.Format("{0," + 2 + ":00}", multiMerchantValue.Count);
+                    multiMerchantData += String.Format("{0,2:00}", multiMerchantValue.Count);
 
                     foreach (string item in multiMerchantValue)
                     {
-                        multiMerchantData += String.Format("{0," + 2 + ":00}", step);
+                        multiMerchantData += String.Format("{0,2:00}", step);
                         multiMerchantData += item.PadLeft(2, pad);
                         step++;
                     }

@@ -65,8 +65,7 @@ namespace PcPosDll
 
                         var receiveCommand = Job.Run(() =>
                         {
-                            byte[] test = searchClient.Receive(ref remoteEP);
-                            return test;
+                            return searchClient.Receive(ref remoteEP);
                         }, "searchClient.Receive", cancelSearch);
                         receiveCommand.Wait(cancelSearch);
 
@@ -150,7 +149,7 @@ namespace PcPosDll
                     {
                         TextPcPosFile.Dispose();
                     }
-                    return serachResult != null ? Enumerable.Distinct(serachResult) : Enumerable.Empty<PosDevice>(); ;
+                    return serachResult != null ? Enumerable.Distinct(serachResult) : Enumerable.Empty<PosDevice>();
                 }
             }, "SearchPcPos");
         }

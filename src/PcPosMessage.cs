@@ -23,8 +23,7 @@ namespace PcPosDll
                 int PduLen = 0;
                 List<byte> sInBuffer = new List<byte>();
 
-                IEnumerable<byte> t = Enumerable.SkipWhile<byte>(InBuffer, value => value != (byte)PacketType.Stx);
-                sInBuffer.AddRange(t);
+                sInBuffer.AddRange(Enumerable.SkipWhile<byte>(InBuffer, value => value != (byte)PacketType.Stx));
                 if (sInBuffer.Count == 0)
                 {
                     return new  Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, new byte[0]);
@@ -53,7 +52,6 @@ namespace PcPosDll
                     }
 
                     List<byte> ptype = sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version, FramePduLen.PacketType);
-                    byte[] buffer = sInBuffer.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType, (PduLen - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray();
 
                     switch ((byte)ptype.ToArray().GetValue(0))
                     {
@@ -286,7 +284,7 @@ namespace PcPosDll
                                 else if (Task1.IsFaulted)
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.CanceledByClient, new Byte[0]);
                                 else if (Task1.IsTimeOut)
-                                    continue; ;
+                                    continue;
                             }
                         }
                         else
@@ -296,7 +294,7 @@ namespace PcPosDll
                             else if (Task.IsFaulted)
                                 return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.CanceledByClient, new Byte[0]);
                             else if (Task.IsTimeOut)
-                                continue; ;
+                                continue;
 
                         }
 
