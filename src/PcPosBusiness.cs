@@ -26,7 +26,7 @@ namespace PcPosDll
                 Directory.CreateDirectory(LogPath + "\\..\\");
             }
             PosCommand = new PcPosCommand();
-            PosCommand.PcPosMessageVersion = "000";
+            PosCommand.PcPosMessageVersion = FrameVersion.Belrotor;
         }
         public event EventHandler<PosResult> OnPcPosResult;
 
@@ -51,20 +51,20 @@ namespace PcPosDll
                     if (value != "" && value.Length != 0)
                     {
                         PosCommand.PosSerialNo = value.ToLower().PadRight(16, ' ');
-                        PosCommand.PcPosMessageVersion = "001";
-                        PosCommand.P3500.PcPosMessageVersion = "001";
+                        PosCommand.PcPosMessageVersion = FrameVersion.BelrotorEncryption;
+                        PosCommand.P3500.PcPosMessageVersion = FrameVersion.BelrotorEncryption;
                     }
                     else
                     {
-                        PosCommand.PcPosMessageVersion = "000";
-                        PosCommand.P3500.PcPosMessageVersion = "000";
+                        PosCommand.PcPosMessageVersion = FrameVersion.Belrotor;
+                        PosCommand.P3500.PcPosMessageVersion = FrameVersion.Belrotor;
                         PosCommand.PosSerialNo = "";
                     }
                 }
                 catch (Exception ex)
                 {
-                    PosCommand.PcPosMessageVersion = "000";
-                    PosCommand.P3500.PcPosMessageVersion = "000";
+                    PosCommand.PcPosMessageVersion = FrameVersion.Belrotor;
+                    PosCommand.P3500.PcPosMessageVersion = FrameVersion.Belrotor;
                     PosCommand.PosSerialNo = "";
                     Console.WriteLine(ex.ToString());
                     using (StreamWriter sw = File.AppendText(LogPath))

@@ -17,7 +17,7 @@ namespace PcPosDll
     {
         public PcPosMessage P3500 = new PcPosMessage();
         public PcPosPacket SaleDetailes = new PcPosPacket();
-        public string PcPosMessageVersion = "000";
+        public string PcPosMessageVersion = FrameVersion.Belrotor;
         private bool disposed = false;
         public EventHandler<PosResult> OnTransactionResult;
         public string PosSerialNo
@@ -31,11 +31,11 @@ namespace PcPosDll
                 if (value != "")
                 {
                     P3500.PosSerialNo = value;
-                    PcPosMessageVersion = "001";
+                    PcPosMessageVersion = FrameVersion.BelrotorEncryption;
                 }
                 else
                 {
-                    PcPosMessageVersion = "000";
+                    PcPosMessageVersion = FrameVersion.Belrotor;
                     P3500.PosSerialNo = "";
                 }
             }

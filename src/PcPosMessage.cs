@@ -12,7 +12,7 @@ namespace PcPosDll
     public class PcPosMessage : IDisposable
     {
         public bool IsHnadShakeOn { get; set; }
-        public string PcPosMessageVersion = "000";
+        public string PcPosMessageVersion = FrameVersion.Belrotor;
         bool disposed = false;
         public string PosSerialNo;
 
@@ -324,7 +324,7 @@ namespace PcPosDll
 
                     for (int i = 0; i < Timeout.Length; i++)
                     {
-                        Job<Int32> Task = Job.Run<Int32>(() => Stream.Read(ReceiveBuffer, 0, 1024), "Receive:Stream.Read");
+                        Job<Int32> Task = Job.Run<Int32>(() => Stream.Read(ReceiveBuffer, 0, ReceiveBuffer.Length), "Receive:Stream.Read");
                         Boolean Success = Task.Wait(Timeout[i], Cancel);
                         if (Success)
                         {
