@@ -52,7 +52,7 @@ namespace PcPosDll
             {
                 try
                 {
-                    CultureInfo enGb = new CultureInfo("fa-Ir");
+                    CultureInfo faIr = new CultureInfo("fa-Ir");
                     PosResult PosResult = null;
                     var ConnectResult = P3500.Connect(EndPoint, Timeout, Cancel);
                     ConnectResult.Wait();
@@ -67,8 +67,8 @@ namespace PcPosDll
                             PcPosStatus = ErrorMessage((int)ConnectResult.Result.Item1),
                             ResponseCode = ((int)ConnectResult.Result.Item1).ToString(),
                             OptionalField = "",
-                            transactionDate = DateTime.Now.ToString(@"yyyy/MM/dd", enGb),
-                            TransactionTime = DateTime.Now.ToString(@"HH:mm:ss", enGb)
+                            transactionDate = DateTime.Now.ToString(@"yyyy/MM/dd", faIr),
+                            TransactionTime = DateTime.Now.ToString(@"HH:mm:ss", faIr)
                         };
                         if (OnTransactionResult != null)
                         {
@@ -93,7 +93,7 @@ namespace PcPosDll
             {
                 try
                 {
-                    byte[] EnqPacket = P3500.CreatePcPosFrame(new Byte[0], PacketType.Eot, PosSerialNo, PcPosMessageVersion);
+                    byte[] EotPacket = P3500.CreatePcPosFrame(new Byte[0], PacketType.Eot, PosSerialNo, PcPosMessageVersion);
                     if (NetStream == null)
                     {
                         return FrameExchangeResponse.Success;
@@ -102,10 +102,10 @@ namespace PcPosDll
                     {
                         return FrameExchangeResponse.Success;
                     }
-                    Job<SendResponse> SendInitializeResult = P3500.Send(NetStream, EnqPacket, Timeout,
+                    Job<SendResponse> SendEotResult = P3500.Send(NetStream, EotPacket, Timeout,
                         new JobCancellationTokenSource(), false);
-                    SendInitializeResult.Wait();
-                    return SendInitializeResult.Result.Item1;
+                    SendEotResult.Wait();
+                    return SendEotResult.Result.Item1;
                 }
                 catch (Exception)
                 {
@@ -122,7 +122,6 @@ namespace PcPosDll
                 {
                     int[] Enqtime = new[] { 5000, 5000, 5000 };
                     PosResult PosResult = null;
-                    CultureInfo enGb = new CultureInfo("fa-Ir");
 
                     var EnqBytes = P3500.CreatePcPosFrame(new byte[0], PacketType.Inm, PosSerialNo, PcPosMessageVersion);
                     var EnqResponse = P3500.Send(NetStream, EnqBytes, Enqtime, Cancel, true);

@@ -132,7 +132,7 @@ namespace PcPosDll
 
                 if (version.Equals(FrameVersion.BelrotorEncryption))
                 {
-                    byte[] serialNoLen = Encoding.ASCII.GetBytes(SerialNo);
+                    byte[] serialNoBytes = Encoding.ASCII.GetBytes(SerialNo);
 
                     buffer.AddRange(Encoding.ASCII.GetBytes(inBuffer.Length.ToString("000")));
                     buffer.AddRange(inBuffer);
@@ -140,7 +140,7 @@ namespace PcPosDll
 
                     for (int j = 0; j < 16; j++)
                     {
-                        Key[j] = (byte)(key[j] * serialNoLen[j]);
+                        Key[j] = (byte)(key[j] * serialNoBytes[j]);
                     }
                     TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
                     tdes.Key = Key;
@@ -259,11 +259,11 @@ namespace PcPosDll
                             {
                                 return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.Success, null);
                             }
-                            Job<Int32> Task1 = Job.Run<Int32>(() => stream.Read(ReceiveBuffer, 0, ReceiveBuffer.Length), "stream.Read + Retry");
-                            Boolean Success1 =  Task1.Wait(Timeout[i], Cancel);
-                            if (Success1)
+                            Job<Int32> TaskRead = Job.Run<Int32>(() => stream.Read(ReceiveBuffer, 0, ReceiveBuffer.Length), "stream.Read + Retry");
+                            Boolean SuccessRead =  TaskRead.Wait(Timeout[i], Cancel);
+                            if (SuccessRead)
                             {
-                                Tuple<PacketError, PacketType, byte[]> PacketReceived = CheckPcPosFrame(ReceiveBuffer.Take(Task1.Result).ToArray());
+                                Tuple<PacketError, PacketType, byte[]> PacketReceived = CheckPcPosFrame(ReceiveBuffer.Take(TaskRead.Result).ToArray());
                                 if (PacketReceived.Item1 == PacketError.MsgSuccessError && PacketReceived.Item2 == PacketType.Ack)
                                 {
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.Success, ReceiveBuffer);
@@ -279,11 +279,11 @@ namespace PcPosDll
                             }
                             else
                             {
-                                if (Task1.IsCanceled)
+                                if (TaskRead.IsCanceled)
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.CanceledByClient, new Byte[0]);
-                                else if (Task1.IsFaulted)
+                                else if (TaskRead.IsFaulted)
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.CanceledByClient, new Byte[0]);
-                                else if (Task1.IsTimeOut)
+                                else if (TaskRead.IsTimeOut)
                                     continue;
                             }
                         }
@@ -335,8 +335,8 @@ namespace PcPosDll
                                 byte[] MessageAck = CreatePcPosFrame(new Byte[0], PacketType.Ack, PosSerialNo, PcPosMessageVersion);
 
                                 Job TaskWriteAck = Job.Run(() => { Stream.Write(MessageAck, 0, MessageAck.Length); }, "Receive:Stream.Write");
-                                Boolean Success1 =  TaskWriteAck.Wait(Timeout[i], Cancel);
-                                if (Success1)
+                                Boolean SuccessWriteAck =  TaskWriteAck.Wait(Timeout[i], Cancel);
+                                if (SuccessWriteAck)
                                 {
                                     return new Tuple<FrameExchangeResponse, Byte[]>(FrameExchangeResponse.Success, RecivedPacket.Item3);
                                 }
